@@ -41,8 +41,8 @@ namespace Weldatia.Net.Sockets
 		}
 
 		/// <summary>
-		/// For SOCKS types only the proxy settings are copied, and n gets no accepted socket. Other
-		/// types accept locally into n.
+		/// For SOCKS types the proxy settings are copied and n carries this connection, which the
+		/// proxy has handed the peer. Other types accept locally into n.
 		/// </summary>
 		internal void Accept(ProxySocket n)
 		{
@@ -54,8 +54,8 @@ namespace Weldatia.Net.Sockets
 			switch(_ProxyType)
 			{
 				case ProxyTypes.Socks4:
-					break;
 				case ProxyTypes.Socks5:
+					n.socket = this.socket;
 					break;
 				default:
 					base.Accept(n);
@@ -203,7 +203,8 @@ namespace Weldatia.Net.Sockets
 		}
 
 		/// <summary>
-		/// After the switch, base.Listen(0) runs for every proxy type, including None.
+		/// Under SOCKS only the proxy's second reply is read: the peer has connected. After the
+		/// switch, base.Listen(0) runs for every other proxy type, including None.
 		/// </summary>
 		public override void Listen(int n)
 		{
@@ -214,10 +215,16 @@ namespace Weldatia.Net.Sockets
 					base.Listen(n);
 					break;
 				}
+				case (ProxyTypes.Socks4):
+				{
+					EndPoint ep = null;
+					Socks4Response (ref ep);
+					return;
+				}
 				case (ProxyTypes.Socks5):
 				{
 					Bind (n);
-					break;
+					return;
 				}
 			}
 			base.Listen(0);
@@ -242,7 +249,7 @@ namespace Weldatia.Net.Sockets
 
 			string request = "CONNECT " + ep.ToString() + " HTTP/1.0\r\n\r\n";
 
-			base.Send(Encoding.ASCII.GetBytes(request));
+			socket.Send(Encoding.ASCII.GetBytes(request));
 
 			SocketReader respHeader = new SocketReader(socket);
 			System.Array buffer = respHeader.ReadRemoteHostReply();
@@ -356,7 +363,7 @@ namespace Weldatia.Net.Sockets
 					this.boundEndPoint = (EndPoint)new IPEndPoint (ip, (((int)buffer[4])<<8) + ((int)buffer[5]));
 					break;
 				}
-				case (byte)SocksAddressType.Domain:
+				case (byte)SocksAddressType.DomainName:
 				{
 					string servername;
 					ASCIIEncoding encoder = new ASCIIEncoding();
@@ -486,7 +493,7 @@ namespace Weldatia.Net.Sockets
 			}
 		}
 
-		private ProxySocket proxy
+		public ProxySocket proxy
 		{
 			get
 			{

@@ -94,6 +94,7 @@ namespace Weldatia.Net.Sockets
 				sslContext = MapHostToCredentials(EndPoint);
 				SslDoClientHandshake();
 			}
+			RaiseConnected(0);
 		} //Connect
 
 		public override IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags flags, AsyncCallback callback, object state) 
@@ -188,9 +189,9 @@ namespace Weldatia.Net.Sockets
 					// Read data from a connection associated with Socket object.
 					if (readBuff == null || readBuff.Length == 0)
 					{
-						// This reads straight from innerSocket, skipping the overrides, so the
+						// This reads straight from the raw socket, skipping the overrides, so the
 						// bytes stay raw ciphertext; the flags argument is not used here.
-						sizeRead = innerSocket.Receive (cryptData);
+						sizeRead = socket.Receive (cryptData);
 						// Decrypt the data we just read
 						ret = SslDecrypt(cryptData,
 							0,
@@ -297,7 +298,7 @@ namespace Weldatia.Net.Sockets
 		private void SslInitializeCredentials()
 		{
 			
-			this.DebugPrint("Initializing Credentials", DebugModes.Verbose);
+			this.LogDebug("Initializing Credentials", DebugModes.Verbose);
 			//Certificate store contains the collection of certificates
 
 			// open the certificate store
@@ -459,9 +460,9 @@ namespace Weldatia.Net.Sockets
 			var buffs = new SecurityBuffer[Count];
 			for (var i = 0; i < Count; i++)
 			{
-				// Addresses come from Pointer.ToInt32(), so the arithmetic is 32-bit, and the
+				// Addresses come from Pointer.ToInt64(), so they hold in a 64-bit process; the
 				// stride is this descriptor's Size.
-				buffs[i] = new SecurityBuffer(new IntPtr(Pointer.ToInt32() + (Size * i)));
+				buffs[i] = new SecurityBuffer(new IntPtr(Pointer.ToInt64() + (Size * i)));
 			}
 			return buffs;
 		}

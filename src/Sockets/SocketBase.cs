@@ -12,7 +12,7 @@ namespace Weldatia.Net.Sockets
 	{
 		#region Member Variables
 
-		internal Socket socket;
+		internal System.Net.Sockets.Socket socket;
 		bool m_bDisposed=false;
 
 		internal DebugModes debugMode;
@@ -38,7 +38,7 @@ namespace Weldatia.Net.Sockets
 		/// <param name="ProtocolType">Protocol (TCP/IP)</param>
 		public SocketBase(AddressFamily AddressFamily, SocketType SocketType, ProtocolType ProtocolType)
 		{
-			socket = new Socket(AddressFamily, SocketType, ProtocolType);
+			socket = new System.Net.Sockets.Socket(AddressFamily, SocketType, ProtocolType);
 		}
 
 		#endregion
