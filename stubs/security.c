@@ -53,6 +53,12 @@ static int record_length(const unsigned char *data, int length)
 	return n <= length ? n : 0;
 }
 
+/* The SSL of a context handle; NULL for a handle that holds none. */
+static SSL *session(int64_t *context)
+{
+	return context ? (SSL *)(intptr_t)*context : NULL;
+}
+
 int AcquireCredentialsHandle(const uint16_t *principal, const uint16_t *package, int use, int authenticationId,
 	Credentials *credentials, int getKey, int getKeyArgument, int64_t *credential, int64_t *expiry)
 {
@@ -88,7 +94,7 @@ int InitializeSecurityContextW(int64_t *credential, int64_t *context, const uint
 		SSL_set_connect_state(ssl);
 		*newContext = (intptr_t)ssl;
 	} else {
-		ssl = (SSL *)(intptr_t)*context;
+		ssl = session(context);
 		Buffer *token = find(input, TOKEN);
 		if (token) { in = token->data; length = token->size; }
 		if (record_length(in, length) == 0) return STATUS_INCOMPLETE;
@@ -127,6 +133,7 @@ int FreeContextBuffer(void *buffer)
 
 int QueryContextAttributes(int64_t *context, int attribute, StreamSizes *sizes)
 {
+	if (session(context) == NULL) return STATUS_FAILED;
 	if (attribute != STREAM_SIZES) return STATUS_UNSUPPORTED;
 	sizes->header = HEADER_SIZE;
 	sizes->trailer = TRAILER_SIZE;
@@ -140,9 +147,9 @@ int QueryContextAttributes(int64_t *context, int attribute, StreamSizes *sizes)
    trailer's size becomes what the record needed. */
 int EncryptMessage(int64_t *context, int quality, BufferList *message, int sequence)
 {
-	SSL *ssl = (SSL *)(intptr_t)*context;
+	SSL *ssl = session(context);
 	Buffer *header = find(message, HEADER), *data = find(message, DATA), *trailer = find(message, TRAILER);
-	if (!header || !data || !trailer || data->size <= 0 || data->size > MAX_MESSAGE
+	if (!ssl || !header || !data || !trailer || data->size <= 0 || data->size > MAX_MESSAGE
 		|| SSL_write(ssl, data->data, data->size) != data->size) return STATUS_FAILED;
 	int n = BIO_ctrl_pending(SSL_get_wbio(ssl));
 	if (n < header->size + data->size || n > header->size + data->size + trailer->size) return STATUS_FAILED;
@@ -160,9 +167,9 @@ int EncryptMessage(int64_t *context, int quality, BufferList *message, int seque
    plaintext (empty for a record that carries none), its trailer, and the bytes after it, if any. */
 int DecryptMessage(int64_t *context, BufferList *message, int sequence, int quality)
 {
-	SSL *ssl = (SSL *)(intptr_t)*context;
+	SSL *ssl = session(context);
 	Buffer *data = find(message, DATA);
-	if (data == NULL || message->count < 4) return STATUS_FAILED;
+	if (ssl == NULL || data == NULL || message->count < 4) return STATUS_FAILED;
 	unsigned char *in = data->data, plain[MAX_MESSAGE + 2048];
 	int length = data->size, n = record_length(in, length);
 	if (n == 0) return STATUS_INCOMPLETE;
