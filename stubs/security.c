@@ -1,8 +1,8 @@
 /* Stand-in for Windows' security.dll (Mono loads it as libsecurity.so): the SSPI calls the library
    makes for an SSL client, with the TLS work handed on to OpenSSL through memory BIOs. Handles are
    the 8-byte values the library passes: a credential is an SSL_CTX, a context an SSL. The client
-   offers TLS 1.2 at most, presents the certificate (and key) of the credential from the crypt32
-   stand-in, and does not check the server's certificate. */
+   offers TLS 1.2 at most, or the protocols the credentials enable, presents the certificate (and
+   key) of the credential from the crypt32 stand-in, and does not check the server's certificate. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -64,6 +64,16 @@ int AcquireCredentialsHandle(const uint16_t *principal, const uint16_t *package,
 {
 	SSL_CTX *tls = SSL_CTX_new(TLS_client_method());
 	SSL_CTX_set_max_proto_version(tls, TLS1_2_VERSION);
+	/* Enabled protocols other than 0 (any) bound the versions: SSL 3 (0x20) and TLS 1.0 (0x80);
+	   OpenSSL has no SSL 2 (0x08), so it alone can't be had. */
+	int enabled = credentials->enabledProtocols & 0xA8;
+	if (enabled & 0xA0) {
+		SSL_CTX_set_min_proto_version(tls, enabled & 0x20 ? SSL3_VERSION : TLS1_VERSION);
+		SSL_CTX_set_max_proto_version(tls, enabled & 0x80 ? TLS1_VERSION : SSL3_VERSION);
+	} else if (enabled) {
+		SSL_CTX_free(tls);
+		return STATUS_FAILED;
+	}
 	SSL_CTX_set_verify(tls, SSL_VERIFY_NONE, NULL);
 	for (int i = 0; i < credentials->certificateCount; i++) {
 		CertContext *certificate = credentials->certificates[i];

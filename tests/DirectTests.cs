@@ -41,6 +41,13 @@ public class DirectTests
 			count += asyncAccepted.EndReceive(asyncAccepted.BeginReceive(buffer, count, data.Length - count, SocketFlags.None, null, null));
 		Assert.Equal("async data", Encoding.ASCII.GetString(buffer));
 		Assert.Equal(2, connected);
+		// Listen kept its backlog: two more connections wait to be accepted, neither held back.
+		for (int i = 0; i < 2; i++)
+		{
+			System.Net.Sockets.Socket waiting = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { Blocking = false };
+			try { waiting.Connect(server.LocalEndPoint); } catch (SocketException) { }
+			Assert.True(waiting.Poll(500000, SelectMode.SelectWrite));
+		}
 
 		Socket receiver = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 		receiver.Bind(new IPEndPoint(IPAddress.Loopback, 0));

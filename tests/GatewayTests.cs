@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Text;
 using Weldatia.Net;
 using Xunit;
 using Socket = Weldatia.Net.Sockets.Socket;
@@ -31,6 +32,17 @@ public class GatewayTests
 		Socket socket = Servers.Client(ProxyTypes.HttpTunnel, servers.Tinyproxy);
 		socket.Connect(servers.Echo);
 		Assert.Equal("through the tunnel", Servers.Exchange(socket, "through the tunnel"));
+
+		// A proxy that answers in HTTP/1.1 opens the tunnel too; this one echoes what comes after.
+		IPEndPoint http11 = Servers.Listen(peer =>
+		{
+			peer.Receive(new byte[4096]);
+			peer.Send(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
+			Servers.Copy(peer);
+		});
+		socket = Servers.Client(ProxyTypes.HttpTunnel, http11);
+		socket.Connect(servers.Echo);
+		Assert.Equal("through HTTP/1.1", Servers.Exchange(socket, "through HTTP/1.1"));
 	}
 
 	[Fact]

@@ -116,7 +116,7 @@ public class Servers : IDisposable
 		return endPoint;
 	}
 
-	static IPEndPoint Listen(Action<System.Net.Sockets.Socket> serve)
+	public static IPEndPoint Listen(Action<System.Net.Sockets.Socket> serve)
 	{
 		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 		listener.Start();
@@ -131,7 +131,7 @@ public class Servers : IDisposable
 		return (IPEndPoint)listener.LocalEndpoint;
 	}
 
-	static void Copy(System.Net.Sockets.Socket peer)
+	public static void Copy(System.Net.Sockets.Socket peer)
 	{
 		byte[] buffer = new byte[4096];
 		for (int n; (n = peer.Receive(buffer)) > 0; ) peer.Send(buffer, n, SocketFlags.None);

@@ -49,8 +49,22 @@ public class SslTests
 			Assert.Equal(" terces\n", Servers.ReadText(socket, 8));
 			Assert.Contains("Peer certificate: CN = Weldatia Test Client", servers.Log);
 
-			Assert.Equal("tcerroc", Servers.Exchange(socket, "correct\n").TrimEnd());
+			// A record that just fills the room asked for, read into the second half of a buffer.
+			socket.Send(Encoding.ASCII.GetBytes("correct\n"));
+			byte[] buffer = new byte[16];
+			Assert.Equal(8, socket.Receive(buffer, 8, 8, SocketFlags.None));
+			Assert.Equal("tcerroc\n", Encoding.ASCII.GetString(buffer, 8, 8));
+			Assert.Equal("erom\n", Servers.Exchange(socket, "more\n"));
 		}
+	}
+
+	[Fact]
+	public void SslClientOffersOnlyTheChosenProtocol()
+	{
+		// The server takes TLS 1.2 and up, so a client held to TLS 1.0 fails the handshake.
+		Socket socket = SslClient("Weldatia Test Client");
+		socket.SecureProtocol = SecureSocket.SecureProtocols.TLS1_CLIENT;
+		Assert.Throws<ProtocolException>(() => socket.Connect(servers.Tls));
 	}
 
 	[Fact]

@@ -204,7 +204,7 @@ namespace Weldatia.Net.Sockets
 
 		/// <summary>
 		/// Under SOCKS only the proxy's second reply is read: the peer has connected. After the
-		/// switch, base.Listen(0) runs for every other proxy type, including None.
+		/// switch, base.Listen(0) runs for the other proxy types; None listens with the backlog n.
 		/// </summary>
 		public override void Listen(int n)
 		{
@@ -213,7 +213,7 @@ namespace Weldatia.Net.Sockets
 				case (ProxyTypes.None):
 				{
 					base.Listen(n);
-					break;
+					return;
 				}
 				case (ProxyTypes.Socks4):
 				{
@@ -254,9 +254,9 @@ namespace Weldatia.Net.Sockets
 			SocketReader respHeader = new SocketReader(socket);
 			System.Array buffer = respHeader.ReadRemoteHostReply();
 
-			// Success needs at least one reply line, and the first must contain "HTTP/1.0 200";
-			// anything else throws.
-			if ((buffer.Length > 0) && ((string)buffer.GetValue(0)).IndexOf("HTTP/1.0 200") >= 0)
+			// Success needs at least one reply line, and the first must contain "HTTP/1.0 200" or
+			// "HTTP/1.1 200"; anything else throws.
+			if ((buffer.Length > 0) && System.Text.RegularExpressions.Regex.IsMatch((string)buffer.GetValue(0), "HTTP/1\\.[01] 200"))
 				// tunneling connection OK
 				return 0;
 			else
@@ -389,7 +389,7 @@ namespace Weldatia.Net.Sockets
 					// copy port
 					int port = (((int)buffer[loop++])<<8);
 					port += buffer[loop];
-					Char[] carr = encoder.GetChars(name, 0, numbytes);
+					Char[] carr = encoder.GetChars(name, 0, numbytes - 2);
 					servername = new String(carr);
 	                // The name is parsed as a literal IP address, so a host name makes Parse
 	                // throw.

@@ -135,14 +135,13 @@ namespace Weldatia.Net.Sockets
 			if(SecureProtocol != SecureProtocols.Disabled)
 			{
 				// Buffered plaintext is returned with no network read. For example, with 10 bytes
-				// buffered and Size - Offset = 4, the call returns 4 and keeps 6 for later calls.
+				// buffered and Size = 4, the call returns 4 and keeps 6 for later calls.
 				if (remainder != null) 
 				{
 					int SizeRet;
 					byte[] RemainingData;
-					// The space in the caller's buffer is taken as Size - Offset here and
-					// elsewhere in this method, not Size.
-					if (remainder.Length <= Size - Offset) 
+					// The caller's buffer has room for Size bytes from Offset on.
+					if (remainder.Length <= Size) 
 					{
 						SizeRet = remainder.Length ;
 						Array.Copy (remainder, 0, Buffer, Offset, SizeRet) ;
@@ -150,7 +149,7 @@ namespace Weldatia.Net.Sockets
 					} 
 					else 
 					{
-						SizeRet = Size - Offset ;
+						SizeRet = Size ;
 						Array.Copy (remainder, 0, Buffer, Offset, SizeRet) ;
 						RemainingData = new byte[remainder.Length - SizeRet] ;
 						Array.Copy(remainder, SizeRet, RemainingData, 0, RemainingData.Length) ;
@@ -162,7 +161,7 @@ namespace Weldatia.Net.Sockets
 				int ret = 0; 
 				// One network read never takes more ciphertext than the space the caller asked
 				// for.
-				byte[] cryptData = new byte[Size - Offset];
+				byte[] cryptData = new byte[Size];
 				byte [] readBuff = null ;
 				int sizeRead = 0 ;
 
@@ -202,7 +201,7 @@ namespace Weldatia.Net.Sockets
 					}
 	
 					// Read until we have error or at least 1 decrypted byte
-					if(ret == 0 && (readBuff == null || readBuff.Length >= Size - Offset)) break;
+					if(ret == 0 && (readBuff == null || readBuff.Length >= Size)) break;
 				}
 	
 				// A null result after the loop means no plaintext was produced, and it is reported
@@ -211,10 +210,10 @@ namespace Weldatia.Net.Sockets
 	
 				// If decrypt buffer (readBuff.Length) is larger than our Receive(Buffer, Offset, Size) 
 				// then setup a remainder buffer to store the remaining data
-				int dest = Size - Offset ;
+				int dest = Size ;
 				// When the decrypted block fits, it is all copied and nothing is kept in
 				// remainder.
-				if (readBuff.Length < dest) 
+				if (readBuff.Length <= dest) 
 				{
 					Array.Copy(readBuff, 0, Buffer, Offset, readBuff.Length) ;
 					return readBuff.Length ;
@@ -313,7 +312,7 @@ namespace Weldatia.Net.Sockets
 
 			//Next, credentials (we can use the same cred handle across connections!)
 			//If we are a client, we can just use the cert to derive credentials
-			sslBuffer = new SecureCredentials(x509SecureCert, SecureProtocols.ANY);
+			sslBuffer = new SecureCredentials(x509SecureCert, SecureProtocol);
 			sslCredentials = sslBuffer.AcquireCredentialsHandle();
 			// A zero handle means the credentials could not be acquired.
 			if(sslCredentials == 0) throw new Exception("Could not acquire credentials handle");

@@ -13,13 +13,21 @@ namespace Weldatia.Net.Sockets
 		}
 
 		/// <summary>
-		/// The find string is copied into unmanaged UTF-16 memory for the native search. A zero
-		/// previous-context pointer starts the search at the first certificate.
+		/// The find string is copied into unmanaged UTF-16 memory for the native search, and freed
+		/// after it. A zero previous-context pointer starts the search at the first certificate.
 		/// </summary>
 		public IntPtr CertFindCertificateInStore (SecureSocket.CertificateEncodingTypes encodingType, string findString)
 		{
-			return this.CertFindCertificateInStore (encodingType, 0, 
-				524295, Marshal.StringToHGlobalUni(findString), new IntPtr(0));
+			IntPtr findPara = Marshal.StringToHGlobalUni(findString);
+			try
+			{
+				return this.CertFindCertificateInStore (encodingType, 0, 
+					524295, findPara, new IntPtr(0));
+			}
+			finally
+			{
+				Marshal.FreeHGlobal(findPara);
+			}
 		}
 	}
 
