@@ -39,7 +39,7 @@ namespace Weldatia.Net.Sockets
 	{
 		[DllImport("crypt32.dll")]
 		public static extern IntPtr CertFindCertificateInStore(
-			[In] IntPtr storeProvider,
+			[In] IntPtr hCertStore,
 			[In] int msgAndCertEncodingType,
 			[In] int flags,
 			[In] int findType,

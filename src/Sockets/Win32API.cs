@@ -114,33 +114,33 @@ namespace Weldatia.Net.Sockets
 		/// handshake steps after the first.
 		/// </summary>
 		[DllImport("security.dll", EntryPoint="InitializeSecurityContextW", CharSet=CharSet.Unicode, SetLastError=true)]
-		internal static extern int InitializeSecurityContextW([In]ref Int64 handlePtr, [In]ref Int64 handlePtr2, [In][MarshalAs(UnmanagedType.LPWStr)]string pszTargetName, [In]int fContextReq, [In]int Reserved1, [In]int TargetDataRep, [In]ref SecurityBufferDescriptor P_6, [In]int Reserved2, [In][Out]ref Int64 handlePtr3, [In][Out]ref SecurityBufferDescriptor P_8, [In][Out]ref int contextAttr, [In][Out]ref Int64 describerItems);
+		internal static extern int InitializeSecurityContextW([In]ref Int64 phCredential, [In]ref Int64 phContext, [In][MarshalAs(UnmanagedType.LPWStr)]string pszTargetName, [In]int fContextReq, [In]int Reserved1, [In]int TargetDataRep, [In]ref SecurityBufferDescriptor pInput, [In]int Reserved2, [In][Out]ref Int64 phNewContext, [In][Out]ref SecurityBufferDescriptor pOutput, [In][Out]ref int contextAttr, [In][Out]ref Int64 ptsExpiry);
 
 		/// <summary>
 		/// This overload passes no input buffer or existing context; the int arguments stand in for
 		/// null pointers on the first call.
 		/// </summary>
 		[DllImport("security.dll", EntryPoint="InitializeSecurityContextW", CharSet=CharSet.Unicode, SetLastError=true)]
-		internal static extern int InitializeSecurityContextW([In]ref Int64 handlePtr, [In]int P_2, [In][MarshalAs(UnmanagedType.LPWStr)]string P_3, [In]int P_4, [In]int P_5, [In]int P_6, [In]int P_7, [In]int P_8, [In][Out]ref Int64 phNewContext, [In][Out]ref SecurityBufferDescriptor P_10, [In][Out]ref int contextAttr, [In][Out]ref Int64 describerItems);
+		internal static extern int InitializeSecurityContextW([In]ref Int64 phCredential, [In]int phContext, [In][MarshalAs(UnmanagedType.LPWStr)]string pszTargetName, [In]int fContextReq, [In]int Reserved1, [In]int TargetDataRep, [In]int pInput, [In]int Reserved2, [In][Out]ref Int64 phNewContext, [In][Out]ref SecurityBufferDescriptor pOutput, [In][Out]ref int contextAttr, [In][Out]ref Int64 ptsExpiry);
 
 		[DllImport("security.dll",EntryPoint="FreeContextBuffer", SetLastError=true)]
 		internal static extern int FreeContextBuffer(IntPtr contextBuffer);
 		
 		[DllImport("security.dll",EntryPoint="QueryContextAttributes", SetLastError=true)]
-		internal static extern int QueryContextAttributes([In]ref Int64 P_1,[In] int P_2, [In]ref StreamSizes P_3);
+		internal static extern int QueryContextAttributes([In]ref Int64 phContext,[In] int ulAttribute, [In]ref StreamSizes pBuffer);
 
 		/// <summary>
 		/// A second name for the same entry point, needed because overloads cannot differ only by
 		/// the struct passed by ref.
 		/// </summary>
 		[DllImport("security.dll",EntryPoint="QueryContextAttributes", SetLastError=true)]
-		internal static extern int QueryContextAttributes2([In]ref Int64 P_1,[In] int P_2, [In]ref ContextBufferInfo P_3);
+		internal static extern int QueryContextAttributes2([In]ref Int64 phContext,[In] int ulAttribute, [In]ref ContextBufferInfo pBuffer);
 		
 		[DllImport("security.dll",EntryPoint="EncryptMessage")]
-		internal static extern int EncryptMessage([In]ref Int64 P_1,[In] int P_2, [In]ref SecurityBufferDescriptor P_3, [In]int P_4);
+		internal static extern int EncryptMessage([In]ref Int64 phContext,[In] int fQOP, [In]ref SecurityBufferDescriptor pMessage, [In]int MessageSeqNo);
 			
 		[DllImport("security.dll",EntryPoint="DecryptMessage")]
-		internal static extern int DecryptMessage([In]ref Int64 handlePtr, [In]ref SecurityBufferDescriptor buffer, [In]int P_3, [In]int P_4);
+		internal static extern int DecryptMessage([In]ref Int64 phContext, [In]ref SecurityBufferDescriptor pMessage, [In]int MessageSeqNo, [In]int pfQOP);
 
 		/// <summary>
 		/// Field order must match the native layout, since the struct is filled in by
