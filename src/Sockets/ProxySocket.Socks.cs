@@ -11,7 +11,7 @@ namespace Weldatia.Net.Sockets
 		/// SOCKS4: connects to the proxy and sends VN 4, CD, DSTPORT, DSTIP and the user id
 		/// (ProxyLogonName) ended by NUL, on the raw socket; returns the endpoint of the reply.
 		/// </summary>
-		EndPoint Bind (EndPoint ep, ProxyCommand command)
+		EndPoint Socks4Request (EndPoint ep, ProxyCommand command)
 		{
 			IPEndPoint target = (IPEndPoint)ep;
 			byte[] user = Encoding.ASCII.GetBytes(_ProxyLogonName ?? "");
@@ -33,7 +33,7 @@ namespace Weldatia.Net.Sockets
 		/// ProxyLogonName is set, logs on if the proxy picks that, then sends the request for an IPv4
 		/// target. Socks5Response reads the reply into boundEndPoint.
 		/// </summary>
-		int Bind (EndPoint ep, SocksCommand command)
+		int Socks5Request (EndPoint ep, SocksCommand command)
 		{
 			ConnectToProxy();
 			if (_ProxyLogonName == null)

@@ -135,12 +135,12 @@ namespace Weldatia.Net.Sockets
 					((IPEndPoint)ep).Port = ((IPEndPoint)upstreamSocket.LocalEndPoint).Port;
 					// The endpoint reported by the proxy is kept so that LocalEndPoint can return
 					// it.
-					boundEndPoint = Bind (ep, ProxyCommand.Bind);
+					boundEndPoint = Socks4Request (ep, ProxyCommand.Bind);
 					return 0;	
 				}
 				case ProxyTypes.Socks5:	
 				{
-					return Bind (ep, SocksCommand.Bind);	
+					return Socks5Request (ep, SocksCommand.Bind);	
 				}
 				default:
 				{
@@ -161,32 +161,32 @@ namespace Weldatia.Net.Sockets
 			{
 				case (ProxyTypes.Open):
 				{
-					Bind (ep, "OPEN");	
+					GatewayConnect (ep, "OPEN");	
 					break;
 				}
 				case (ProxyTypes.Proxy):
 				{
-					Bind (ep, "PROXY");
+					GatewayConnect (ep, "PROXY");
 					break;
 				}
 				case (ProxyTypes.Site):
 				{
-					Bind (ep, "SITE");
+					GatewayConnect (ep, "SITE");
 					break;
 				}
 				case (ProxyTypes.User):
 				{
-					Bind (ep, "USER");
+					GatewayConnect (ep, "USER");
 					break;
 				}
 				case (ProxyTypes.Socks4):
 				{
-					Bind (ep, ProxyCommand.Connect);
+					Socks4Request (ep, ProxyCommand.Connect);
 					break;
 				}
 				case (ProxyTypes.Socks5):
 				{
-					Bind (ep, SocksCommand.Connect);
+					Socks5Request (ep, SocksCommand.Connect);
 					break;
 				}
 				case ProxyTypes.HttpTunnel:
@@ -223,7 +223,7 @@ namespace Weldatia.Net.Sockets
 				}
 				case (ProxyTypes.Socks5):
 				{
-					Bind (n);
+					Socks5PeerReply (n);
 					return;
 				}
 			}
@@ -231,10 +231,10 @@ namespace Weldatia.Net.Sockets
 		}
 
 		/// <summary>
-		/// n is not used. Reads the SOCKS5 reply carrying the address the proxy listens on;
-		/// Socks5Response stores it in boundEndPoint.
+		/// n is not used. Reads the second SOCKS5 reply, which the proxy sends once the peer has
+		/// connected; Socks5Response stores the peer's address in boundEndPoint.
 		/// </summary>
-		int Bind (int n)
+		int Socks5PeerReply (int n)
 		{
 			EndPoint ep = new IPEndPoint (0x00000000, 0);
 
@@ -265,7 +265,7 @@ namespace Weldatia.Net.Sockets
 
 		#region Socks
 
-		int Bind (EndPoint ep, string data)
+		int GatewayConnect (EndPoint ep, string command)
 		{
 			StringBuilder message = new StringBuilder ();
 			ASCIIEncoding encoding = new ASCIIEncoding ();
@@ -282,9 +282,9 @@ namespace Weldatia.Net.Sockets
 
 			// proxy welcome message
 			if (_ProxyType == ProxyTypes.User)
-				message = new StringBuilder (data + " " + _ProxyLogonName + "@" + ((IPEndPoint)ep).Address + "\r\n");
+				message = new StringBuilder (command + " " + _ProxyLogonName + "@" + ((IPEndPoint)ep).Address + "\r\n");
 			else
-				message = new StringBuilder (data + " " + ((IPEndPoint)ep).Address + "\r\n");
+				message = new StringBuilder (command + " " + ((IPEndPoint)ep).Address + "\r\n");
 	
 			header = message.ToString();
 			// write a welcome
