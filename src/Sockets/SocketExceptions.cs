@@ -47,7 +47,7 @@ namespace Weldatia.Net.Sockets
 			// A send of zero or -1 is raised as a SocketException using the last Winsock error
 			// code.
 			if(result==-1 || result == 0) throw new System.Net.Sockets.SocketException(WSAGetLastError());	
-			ary = bf.ReadMesage();
+			ary = bf.ReadMessage();
 			return ary.GetValue(0).ToString();
 		}
 	}

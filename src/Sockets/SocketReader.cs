@@ -37,7 +37,7 @@ namespace Weldatia.Net.Sockets
 			return reply.ToArray(typeof(string));
 		}
 
-		public System.Array ReadMesage()
+		public System.Array ReadMessage()
 		{
 			return ReadRemoteHostReply();
 		}
