@@ -267,8 +267,7 @@ namespace Weldatia.Net.Sockets
 
 		int GatewayConnect (EndPoint ep, string command)
 		{
-			StringBuilder message = new StringBuilder ();
-			ASCIIEncoding encoding = new ASCIIEncoding ();
+			string message;
 			
 			base.Connect (proxyAddress);
 
@@ -276,21 +275,18 @@ namespace Weldatia.Net.Sockets
 			SocketReader respHeader = new SocketReader(socket);
 			System.Array recheader = respHeader.ReadRemoteHostReply();
 
-			// The greeting must have at least one line; only its arrival matters, because the text
-			// is replaced below.
+			// The greeting must have at least one line; only its arrival matters, the text is not
+			// looked at.
 			string header = recheader.GetValue(0).ToString();
 
 			// proxy welcome message
 			if (_ProxyType == ProxyTypes.User)
-				message = new StringBuilder (command + " " + _ProxyLogonName + "@" + ((IPEndPoint)ep).Address + "\r\n");
+				message = command + " " + _ProxyLogonName + "@" + ((IPEndPoint)ep).Address + "\r\n";
 			else
-				message = new StringBuilder (command + " " + ((IPEndPoint)ep).Address + "\r\n");
+				message = command + " " + ((IPEndPoint)ep).Address + "\r\n";
 	
-			header = message.ToString();
 			// write a welcome
-			Char[] carr = header.ToCharArray();
-			byte[] encbuffer = new byte[carr.Length];
-			encoding.GetBytes(carr, 0, carr.Length, encbuffer, 0);
+			byte[] encbuffer = Encoding.ASCII.GetBytes(message);
 			// A send count of 0 or -1 is reported as a SocketException carrying the last Winsock
 			// error.
 			int bcnt = base.Send(encbuffer, 0, encbuffer.Length, SocketFlags.None);
@@ -320,10 +316,10 @@ namespace Weldatia.Net.Sockets
 
 			// Bytes 4..7 are in network order, and the long constructor wants the first octet in
 			// the low byte. Bytes 192,168,1,10 give 0x0A01A8C0, i.e. 192.168.1.10.
-			int address = (((int)buffer[7])<<24)+(((int)buffer[6])<<16)+(((int)buffer[5])<<8)+((int)buffer[4]);
+			int address = (buffer[7]<<24)+(buffer[6]<<16)+(buffer[5]<<8)+buffer[4];
 
 			// The port is big-endian: bytes 0x1F,0x90 give 8080.
-			return new IPEndPoint (address, (((int)buffer[2])<<8) + ((int)buffer[3]));
+			return new IPEndPoint (address, (buffer[2]<<8) + buffer[3]);
 		}
 
 		void ConnectToProxy ()
@@ -355,12 +351,12 @@ namespace Weldatia.Net.Sockets
 
 					// Same byte order as SOCKS4, with the first octet in the low byte. Port bytes
 					// 0x00,0x50 give 80.
-					int ipaddr = (((int)buffer[3])<<24);
-					ipaddr += (((int)buffer[2])<<16);
-					ipaddr += (((int)buffer[1])<<8);
-					ipaddr += (((int)buffer[0]));
+					int ipaddr = (buffer[3]<<24);
+					ipaddr += (buffer[2]<<16);
+					ipaddr += (buffer[1]<<8);
+					ipaddr += buffer[0];
 					IPAddress ip = new IPAddress (ipaddr);
-					this.boundEndPoint = (EndPoint)new IPEndPoint (ip, (((int)buffer[4])<<8) + ((int)buffer[5]));
+					this.boundEndPoint = new IPEndPoint (ip, (buffer[4]<<8) + buffer[5]);
 					break;
 				}
 				case (byte)SocksAddressType.DomainName:
@@ -387,7 +383,7 @@ namespace Weldatia.Net.Sockets
 						name[loop] = buffer[loop];
 
 					// copy port
-					int port = (((int)buffer[loop++])<<8);
+					int port = (buffer[loop++]<<8);
 					port += buffer[loop];
 					Char[] carr = encoder.GetChars(name, 0, numbytes - 2);
 					servername = new String(carr);

@@ -66,8 +66,7 @@ namespace Weldatia.Net.Sockets
 		public override IAsyncResult BeginConnect (System.Net.EndPoint remoteEP, AsyncCallback callback, object state) 
 		{
 			ConnectDelegate EndPointConnector = new ConnectDelegate (this.Connect);
-			IAsyncResult ar = EndPointConnector.BeginInvoke (remoteEP, callback, state);
-			return ar;
+			return EndPointConnector.BeginInvoke (remoteEP, callback, state);
 		} //BeginConnect
 
 		public override void EndConnect(IAsyncResult ar) 
@@ -100,8 +99,7 @@ namespace Weldatia.Net.Sockets
 		public override IAsyncResult BeginReceive(byte[] buffer, int offset, int size, SocketFlags flags, AsyncCallback callback, object state) 
 		{
 			ReceiveDelegate deleg = new ReceiveDelegate(Receive);
-			IAsyncResult ar = deleg.BeginInvoke(buffer, offset, size,flags, callback,state);
-			return ar;
+			return deleg.BeginInvoke(buffer, offset, size,flags, callback,state);
 		} //BeginReceive
 
 		public override int EndReceive(IAsyncResult ar) 
@@ -210,10 +208,9 @@ namespace Weldatia.Net.Sockets
 	
 				// If decrypt buffer (readBuff.Length) is larger than our Receive(Buffer, Offset, Size) 
 				// then setup a remainder buffer to store the remaining data
-				int dest = Size ;
 				// When the decrypted block fits, it is all copied and nothing is kept in
 				// remainder.
-				if (readBuff.Length <= dest) 
+				if (readBuff.Length <= Size) 
 				{
 					Array.Copy(readBuff, 0, Buffer, Offset, readBuff.Length) ;
 					return readBuff.Length ;
@@ -222,10 +219,10 @@ namespace Weldatia.Net.Sockets
 				{
 					// The overflow beyond the caller's space goes into remainder, and the next
 					// Receive returns it first.
-					Array.Copy(readBuff, 0, Buffer, Offset, dest) ;
-					remainder = new byte[readBuff.Length - dest] ;
-					Array.Copy (readBuff, dest, remainder, 0, readBuff.Length - dest) ;
-					return dest ;
+					Array.Copy(readBuff, 0, Buffer, Offset, Size) ;
+					remainder = new byte[readBuff.Length - Size] ;
+					Array.Copy (readBuff, Size, remainder, 0, readBuff.Length - Size) ;
+					return Size ;
 				}
 			}
 			else
@@ -245,8 +242,7 @@ namespace Weldatia.Net.Sockets
 
 		public override IAsyncResult BeginSend(byte[] buffer, int offset, int size, SocketFlags flags, AsyncCallback callback, object state) {
 			SendDelegate deleg = new SendDelegate (Send);
-			IAsyncResult ar = deleg.BeginInvoke(buffer, offset, size, flags, callback, state);
-			return ar;
+			return deleg.BeginInvoke(buffer, offset, size, flags, callback, state);
 		} //BeginSend
 
 		public override int EndSend(IAsyncResult ar) 

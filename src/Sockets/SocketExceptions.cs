@@ -19,14 +19,12 @@ namespace Weldatia.Net.Sockets
 		internal static Socket CreateSocket(bool a_blocking){
 
 			// Open a TCP/IP stream socket.
-			Socket socSocket = new Socket
+			return new Socket
 				(
 				AddressFamily.InterNetwork,
 				SocketType.Stream,
 				ProtocolType.Unspecified
 				);
-			
-			return socSocket;
 		}
 
 		/// <summary>
@@ -34,21 +32,13 @@ namespace Weldatia.Net.Sockets
 		/// item read back is returned.
 		/// </summary>
 		internal static string SendCommand(string cmd, System.Net.Sockets.Socket soc){
-			SocketReader bf = new SocketReader(soc);
-			System.Array ary;
-			char[] at;
-			System.Text.ASCIIEncoding mesge;
-			mesge = new System.Text.ASCIIEncoding();
-			byte[] sarray;
-			at = cmd.ToCharArray();
-			sarray = new byte[at.Length];
-			mesge.GetBytes(at, 0, at.Length, sarray, 0);		
-			int result = soc.Send(sarray, 0, sarray.Length, 0);
+			SocketReader reader = new SocketReader(soc);
+			byte[] sarray = System.Text.Encoding.ASCII.GetBytes(cmd);
+			int result = soc.Send(sarray, 0, sarray.Length, SocketFlags.None);
 			// A send of zero or -1 is raised as a SocketException using the last Winsock error
 			// code.
 			if(result==-1 || result == 0) throw new System.Net.Sockets.SocketException(WSAGetLastError());	
-			ary = bf.ReadMessage();
-			return ary.GetValue(0).ToString();
+			return reader.ReadMessage().GetValue(0).ToString();
 		}
 	}
 
