@@ -456,8 +456,8 @@ namespace Weldatia.Net.Sockets
 			for (var i = 0; i < Count; i++)
 			{
 				// Addresses come from Pointer.ToInt64(), so they hold in a 64-bit process; the
-				// stride is this descriptor's Size.
-				buffs[i] = new SecurityBuffer(new IntPtr(Pointer.ToInt64() + (Size * i)));
+				// stride is one native buffer's size.
+				buffs[i] = new SecurityBuffer(new IntPtr(Pointer.ToInt64() + (NativeSecurityBuffer.Size * i)));
 			}
 			return buffs;
 		}
