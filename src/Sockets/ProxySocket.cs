@@ -236,7 +236,7 @@ namespace Weldatia.Net.Sockets
 		/// </summary>
 		int Socks5PeerReply (int n)
 		{
-			EndPoint ep = new IPEndPoint (0x00000000, 0);
+			EndPoint ep = new IPEndPoint (IPAddress.Any, 0);
 
 			Socks5Response (ref ep);
 

@@ -22,7 +22,7 @@ namespace Weldatia.Net.Sockets
 			try
 			{
 				return this.CertFindCertificateInStore (encodingType, 0, 
-					524295, findPara, new IntPtr(0));
+					524295, findPara, IntPtr.Zero);
 			}
 			finally
 			{
