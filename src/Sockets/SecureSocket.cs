@@ -308,8 +308,8 @@ namespace Weldatia.Net.Sockets
 
 			//Next, credentials (we can use the same cred handle across connections!)
 			//If we are a client, we can just use the cert to derive credentials
-			sslBuffer = new SecureCredentials(x509SecureCert, SecureProtocol);
-			sslCredentials = sslBuffer.AcquireCredentialsHandle();
+			secureCredentials = new SecureCredentials(x509SecureCert, SecureProtocol);
+			sslCredentials = secureCredentials.AcquireCredentialsHandle();
 			// A zero handle means the credentials could not be acquired.
 			if(sslCredentials == 0) throw new Exception("Could not acquire credentials handle");
 		}
@@ -372,7 +372,7 @@ namespace Weldatia.Net.Sockets
 		} //SecureProtocols
 
 		private Int64 sslCredentials = 0; // really a handle
-		private SecureCredentials sslBuffer ; // SSL credentials
+		private SecureCredentials secureCredentials ; // SSL credentials
 		private CertificateStore x509Store ; // Certificate store container
 		/// <summary>
 		/// Points into the opened store; it is not freed on its own and is valid only while
