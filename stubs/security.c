@@ -163,13 +163,10 @@ int EncryptMessage(int64_t *context, int quality, BufferList *message, int seque
 		|| SSL_write(ssl, data->data, data->size) != data->size) return STATUS_FAILED;
 	int n = BIO_ctrl_pending(SSL_get_wbio(ssl));
 	if (n < header->size + data->size || n > header->size + data->size + trailer->size) return STATUS_FAILED;
-	unsigned char *record = malloc(n);
-	BIO_read(SSL_get_wbio(ssl), record, n);
-	memcpy(header->data, record, header->size);
-	memcpy(data->data, record + header->size, data->size);
+	BIO_read(SSL_get_wbio(ssl), header->data, header->size);
+	BIO_read(SSL_get_wbio(ssl), data->data, data->size);
 	trailer->size = n - header->size - data->size;
-	memcpy(trailer->data, record + header->size + data->size, trailer->size);
-	free(record);
+	BIO_read(SSL_get_wbio(ssl), trailer->data, trailer->size);
 	return STATUS_OK;
 }
 
